@@ -75,8 +75,7 @@ namespace TailscalePortable {
             foreach (string message in health) {
                 // Messages are trimmed before comparing, and duplicates collapse into one entry.
                 string m = message.Trim();
-                now2.Add(m);
-                if (!_warnings.Contains(m))
+                if (now2.Add(m) && !_warnings.Contains(m))
                     _log("Warning: " + m);
             }
             foreach (string m in _warnings)

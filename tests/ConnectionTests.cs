@@ -37,7 +37,7 @@ public class ConnectionMonitorTests {
     public void LogsEachChangeOnce() {
         var statuses = new[] {
             Running,
-            "{\"BackendState\":\"Stopped\",\"Health\":[\"x\"]}",
+            "{\"BackendState\":\"Stopped\",\"Health\":[\"x\",\" x\"]}",
             "{\"BackendState\":\"Stopped\",\"Health\":[\"x\"]}",
             "", "not json", Running, null,
         };
