@@ -71,17 +71,17 @@ namespace TailscalePortable {
                 _state = state;
             }
 
-            var now2 = new HashSet<string>();
+            var current = new HashSet<string>();
             foreach (string message in health) {
                 // Messages are trimmed before comparing, and duplicates collapse into one entry.
                 string m = message.Trim();
-                if (now2.Add(m) && !_warnings.Contains(m))
+                if (current.Add(m) && !_warnings.Contains(m))
                     _log("Warning: " + m);
             }
             foreach (string m in _warnings)
-                if (!now2.Contains(m))
+                if (!current.Contains(m))
                     _log("Cleared: " + m);
-            _warnings = now2;
+            _warnings = current;
 
             // Counts from when the state first left Running, even if it passed through other
             // states before reaching NeedsLogin. Only NeedsLogin leads to removal.
