@@ -32,11 +32,11 @@ namespace TailscalePortable {
         // Called every few seconds. Returns true once the computer has needed a login for
         // a while: the caller removes the computer.
         public bool Check() {
-            ulong t = NativeMethods.GetTickCount64(), u = UnbiasedMs();
+            ulong ticks = NativeMethods.GetTickCount64(), unbiased = UnbiasedMs();
             // GetTickCount64 keeps counting during sleep and the unbiased time does not, so the
             // gap is the time spent asleep. Example: ticks advance 65000 ms and unbiased time 5000
             // ms, giving 60000 ms asleep. With the fallback both values match and this stays 0.
-            long asleep = (long)(t - _lastTicks - (u - _lastUnbiased));
+            long asleep = (long)(ticks - _lastTicks - (unbiased - _lastUnbiased));
             if (asleep > SleepThreshold.TotalMilliseconds) {
                 DateTime now = DateTime.Now;
                 DateTime since = now.AddMilliseconds(-asleep);
@@ -44,8 +44,8 @@ namespace TailscalePortable {
                     now.ToString("HH:mm:ss") + " (" + FormatDuration(TimeSpan.FromMilliseconds(asleep)) +
                     "). The connection comes back by itself if this was short.");
             }
-            _lastTicks = t;
-            _lastUnbiased = u;
+            _lastTicks = ticks;
+            _lastUnbiased = unbiased;
 
             string state;
             List<string> health;
