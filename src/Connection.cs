@@ -115,8 +115,9 @@ namespace TailscalePortable {
 
         static ulong UnbiasedMs() {
             ulong t;
-            // Unbiased interrupt time is in 100 ns units; dividing by 10000 gives milliseconds.
-            return NativeMethods.QueryUnbiasedInterruptTime(out t) ? t / 10000 : NativeMethods.GetTickCount64();
+            // Unbiased interrupt time is in 100 ns units, the same as a TimeSpan's ticks.
+            return NativeMethods.QueryUnbiasedInterruptTime(out t) ? t / TimeSpan.TicksPerMillisecond :
+                NativeMethods.GetTickCount64();
         }
 
         static string FormatDuration(TimeSpan d) {
